@@ -74,10 +74,9 @@ namespace ManicTimeCustomActions
             // CopyManicTimeSettingsToTempFile built, and the install directory comes second.
             string[] customActionData = session["CustomActionData"].Split(';');
             string installDir = customActionData[1];
-            string[] settingsFileInfoArr = customActionData[0].Split(',');
+            string[] settingsFileInfoArr = customActionData[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-            // An empty temp list still yields one element, "". Splitting it on '*' gives no index,
-            // so indexing it throws and the catch below logs the exception.
+            // An empty temp list yields no entries, so nothing is copied.
             foreach (string settingsFileInfo in settingsFileInfoArr)
             {
                string[] settingsFileArr = settingsFileInfo.Split('*');
@@ -362,7 +361,7 @@ namespace ManicTimeCustomActions
                return false;
 
             if (newValue == null)
-               writableRegistryKey.DeleteValue(DataDirectoryValueName);
+               writableRegistryKey.DeleteValue(DataDirectoryValueName, false);
             else
                writableRegistryKey.SetValue(DataDirectoryValueName, newValue, RegistryValueKind.String);
 
@@ -378,8 +377,8 @@ namespace ManicTimeCustomActions
       private static string GetUserAndDomain()
       {
          var nameParts = WindowsIdentity.GetCurrent().Name.Split('\\');
-         if (nameParts.Length > 1 && string.Compare(nameParts[0], Environment.MachineName, StringComparison.InvariantCultureIgnoreCase) == 0)
-            return nameParts[1]; // Local user account
+         if (nameParts.Length == 1 || string.Compare(nameParts[0], Environment.MachineName, StringComparison.InvariantCultureIgnoreCase) == 0)
+            return nameParts[nameParts.Length - 1]; // Local user account
          else
             return string.Format("{1}.{0}", nameParts[0], nameParts[1]); // Domain user account
       }
