@@ -13,13 +13,13 @@ namespace ManicTimeCustomActions
 
       private readonly string tempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
       private readonly TextWriter stdout = Console.Out;
-      private readonly StringWriter log = new StringWriter();
+      private readonly StringWriter output = new StringWriter();
 
       // The stand-in session logs to standard output, so the log of each test is caught here.
       public CustomActionsTests()
       {
          Registry.CurrentUser.DeleteSubKeyTree(DataDirectoryKeyPath, false);
-         Console.SetOut(log);
+         Console.SetOut(output);
       }
 
       public void Dispose()
@@ -33,7 +33,7 @@ namespace ManicTimeCustomActions
       {
          Console.SetIn(new StringReader(input));
          Assert.Equal(ActionResult.Success, action(session));
-         return log.ToString();
+         return output.ToString();
       }
 
       private static string StoredDataDirectory()
@@ -70,8 +70,7 @@ namespace ManicTimeCustomActions
          Run(CustomActions.CopyManicTimeSettingsToTempFile, session);
          Assert.Equal("", session["MANICTIMESETTINGSTEMPPATH"]);
 
-         string log = Run(CustomActions.CopyManicTimeSettingsToInstallDir, new Session { ["CustomActionData"] = ";" + tempDir });
-         Assert.DoesNotContain("Exception", log);
+         Assert.DoesNotContain("Exception", Run(CustomActions.CopyManicTimeSettingsToInstallDir, new Session { ["CustomActionData"] = ";" + tempDir }));
       }
 
 
