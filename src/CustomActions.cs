@@ -349,16 +349,16 @@ namespace ManicTimeCustomActions
 
       private static bool WriteDataDirectoryValueToRegistry(string newValue)
       {
-         // The key is opened for writing and created if it is absent. The finally block closes
-         // whichever key was obtained.
+         // The key is opened for writing and created if it is absent and a value is to be written;
+         // with no key there is no value to delete. The finally block closes whichever key was obtained.
          RegistryKey writableRegistryKey = Registry.CurrentUser.OpenSubKey(DataDirectoryKeyPath, true);
          try
          {
-            if (writableRegistryKey == null)
+            if (writableRegistryKey == null && newValue != null)
                writableRegistryKey = Registry.CurrentUser.CreateSubKey(DataDirectoryKeyPath);
 
             if (writableRegistryKey == null)
-               return false;
+               return newValue == null;
 
             if (newValue == null)
                writableRegistryKey.DeleteValue(DataDirectoryValueName, false);
